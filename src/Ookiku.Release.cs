@@ -371,4 +371,16 @@ namespace Ookiku
             return path;
         }
     }
+
+    internal sealed class Preset
+    {
+        private readonly string name;
+        public Preset(string name, int width, int height) { this.name = name; Width = width; Height = height; }
+        public int Width { get; }
+        public int Height { get; }
+        /// <summary>
+        /// The preset list shows each item's ToString, so this is the text a user sees.
+        /// </summary>
+        public override string ToString() { return name; }
+    }
 }
