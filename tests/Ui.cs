@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
-// Under Mono, drawing on a second thread while a window is open stops the window's message loop.
+// Under Mono the window tests hung while the image tests ran beside them on another thread.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Ookiku.Tests
@@ -25,14 +25,12 @@ namespace Ookiku.Tests
         // Mono posts every await's continuation to the thread that first made a window, so all
         // windows are run, one after another, on that one thread.
         private static readonly BlockingCollection<Action> windows = new BlockingCollection<Action>();
-        private static readonly Thread uiThread = StartUiThread();
 
-        private static Thread StartUiThread()
+        static Ui()
         {
             var thread = new Thread(() => { foreach (Action run in windows.GetConsumingEnumerable()) run(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            return thread;
         }
 
         public static void Run(string[] args, Func<MainForm, Task> body)
