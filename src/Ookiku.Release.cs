@@ -253,7 +253,7 @@ namespace Ookiku
                     if (File.Exists(p) && extensions.Contains(Path.GetExtension(p).ToLowerInvariant()))
                         found.Add(Path.GetFullPath(p));
                     else if (Directory.Exists(p))
-                        found.AddRange(Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories)
+                        found.AddRange(FilesIn(p)
                             .Where(f => extensions.Contains(Path.GetExtension(f).ToLowerInvariant())));
                 }
                 catch { }
@@ -283,6 +283,17 @@ namespace Ookiku
             // applies.
             if (countBeforeAdding + rejected > MaxFiles && !SuppressLimitDialog)
                 MessageBox.Show(this, "無料配布版は一度に10枚までです。\r\n11枚以上をまとめて処理する場合は、一度に1,000枚まで対応するBOOTH有料版をご利用ください。", "おおきく。無料配布版", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        /// <summary>
+        /// Lists a folder's files and those of its subfolders. A subfolder that can't be read is
+        /// skipped, so the files in the rest of the folder are still found.
+        /// </summary>
+        private static IEnumerable<string> FilesIn(string folder)
+        {
+            string[] here, subfolders;
+            try { here = Directory.GetFiles(folder); subfolders = Directory.GetDirectories(folder); }
+            catch (UnauthorizedAccessException) { return new string[0]; }
+            return here.Concat(subfolders.SelectMany(FilesIn));
         }
         private void RemoveSelected()
         {
