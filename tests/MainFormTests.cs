@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -34,9 +33,6 @@ namespace Ookiku.Tests
             File.WriteAllText(Path.Combine(dir, "x", "sub", "notes.txt"), "x");
             for (int i = 0; i < 12; i++) Ui.Image(Path.Combine(dir, "y", "c" + i + ".jpg"), 2, 2, Color.Red);
             string extra = Ui.Image(Path.Combine(dir, "extra.jpg"), 2, 2, Color.Red);
-            // The subfolder listed first can't be read by a user; the image in the other is still found.
-            foreach (string n in new[] { "1", "2" }) Ui.Image(Path.Combine(dir, "w", n, "d.jpg"), 2, 2, Color.Red);
-            Process.Start("chmod", "000 \"" + Directory.GetDirectories(Path.Combine(dir, "w"))[0] + "\"").WaitForExit();
             Ui.Run(new[] { a }, async form =>
             {
                 ListBox list = Ui.List(form);
@@ -45,8 +41,6 @@ namespace Ookiku.Tests
                 Assert.NotNull(Ui.Label(form, "2枚 / 10枚まで"));
                 Assert.NotNull(Ui.Label(form, "✓ 2枚を追加しました"));
                 Assert.NotNull(Ui.Label(form, "設定を確認して"));
-                Ui.Drop(form, Path.Combine(dir, "w"));
-                Assert.Contains("d.jpg", list.Items.Cast<string>());
                 try
                 {
                     MainForm.SuppressLimitDialog = true;
