@@ -83,9 +83,9 @@ namespace Ookiku
             // left between the header and the footer.
             main.BringToFront();
 
-            Panel left = Card(); left.Margin = new Padding(0, 0, MaxFiles, 0); main.Controls.Add(left, 0, 0);
+            Panel left = Card(); left.Margin = new Padding(0, 0, 10, 0); main.Controls.Add(left, 0, 0);
             BuildLeft(left);
-            Panel right = Card(); right.Margin = new Padding(MaxFiles, 0, 0, 0); main.Controls.Add(right, 1, 0);
+            Panel right = Card(); right.Margin = new Padding(10, 0, 0, 0); main.Controls.Add(right, 1, 0);
             BuildRight(right);
         }
 
@@ -189,7 +189,7 @@ namespace Ookiku
         /// cannot be entered.
         /// </summary>
         private NumericUpDown SizeBox() { return new NumericUpDown { Minimum = 1, Maximum = 12000, Value = 3000, Width = 145, Height = 32, TextAlign = HorizontalAlignment.Center, ThousandsSeparator = true, Font = new Font("Yu Gothic UI", 11f) }; }
-        private void AddSection(TableLayoutPanel panel, string text) { panel.Controls.Add(new Label { Text = text, AutoSize = true, ForeColor = navy, Font = new Font("Yu Gothic UI", 11f, FontStyle.Bold), Margin = new Padding(0, MaxFiles, 0, 0) }); }
+        private void AddSection(TableLayoutPanel panel, string text) { panel.Controls.Add(new Label { Text = text, AutoSize = true, ForeColor = navy, Font = new Font("Yu Gothic UI", 11f, FontStyle.Bold), Margin = new Padding(0, 10, 0, 0) }); }
         private Label Hint(string text) { return new Label { Text = text, AutoSize = true, MaximumSize = new Size(350, 0), ForeColor = muted, Font = new Font("Yu Gothic UI", 8.5f) }; }
         private Button MakeButton(string text, Color back, Color fore) { return new Button { Text = text, AutoSize = true, Height = 34, Padding = new Padding(11,3,11,3), FlatStyle = FlatStyle.Flat, BackColor = back, ForeColor = fore, FlatAppearance = { BorderSize = 0 }, Cursor = Cursors.Hand }; }
         /// <summary>
