@@ -370,7 +370,7 @@ namespace Ookiku
             string clean = new string(value.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray());
             return string.IsNullOrWhiteSpace(clean) ? "_large" : clean;
         }
-        private string CountText() { int count = files.Count; return count.ToString("N0") + "枚 / " + MaxFiles.ToString("N0") + "枚まで（無料版）"; }
+        private string CountText() { return files.Count.ToString("N0") + "枚 / " + MaxFiles.ToString("N0") + "枚まで（無料版）"; }
         /// <summary>
         /// Tries "name.ext" first, then "name_2.ext", "name_3.ext" and so on, until it finds a file
         /// that does not exist. For example, if a.jpg and a_2.jpg exist, the result is a_3.jpg.
